@@ -60,10 +60,10 @@ internal static class Native
     [DllImport("user32.dll")]
     internal static extern bool SetProcessDPIAware();
 
-    [DllImport("user32.dll", SetLastError = true)]
+    [DllImport("user32.dll")]
     internal static extern bool RegisterHotKey(IntPtr window, int id, uint modifiers, uint key);
 
-    [DllImport("user32.dll", SetLastError = true)]
+    [DllImport("user32.dll")]
     internal static extern bool UnregisterHotKey(IntPtr window, int id);
 
     [DllImport("user32.dll")]
@@ -72,13 +72,13 @@ internal static class Native
     [DllImport("user32.dll")]
     internal static extern uint GetWindowThreadProcessId(IntPtr window, out uint process);
 
-    [DllImport("user32.dll", SetLastError = true)]
+    [DllImport("user32.dll")]
     internal static extern bool GetCursorPos(out Point point);
 
     [DllImport("user32.dll")]
     internal static extern IntPtr WindowFromPoint(Point point);
 
-    [DllImport("user32.dll", SetLastError = true)]
+    [DllImport("user32.dll")]
     private static extern uint SendInput(uint count, Input[] inputs, int size);
 
     [DllImport("user32.dll")]
@@ -87,10 +87,10 @@ internal static class Native
     [DllImport("kernel32.dll")]
     internal static extern uint GetCurrentProcessId();
 
-    [DllImport("kernel32.dll", SetLastError = true)]
+    [DllImport("kernel32.dll")]
     private static extern SafeWaitHandle CreateWaitableTimer(IntPtr attributes, bool manualReset, string name);
 
-    [DllImport("kernel32.dll", SetLastError = true)]
+    [DllImport("kernel32.dll")]
     internal static extern bool SetWaitableTimer(SafeWaitHandle timer, ref long dueTime, int period, IntPtr completion, IntPtr argument, bool resume);
 
     /// <summary>

@@ -56,11 +56,11 @@ static pthread_cond_t timer_wake;
 static Timer *timers;
 static unsigned timer_count;
 
-/* A grab another client holds fails with BadAccess; errors of other connections go on to Mono. */
+/* Set while grabbing: a grab another client holds fails with BadAccess; other errors go on to Mono. */
 static int on_error(Display *display, XErrorEvent *error)
 {
     if (display == grabs) grab_failed = 1;
-    else if (display != query && previous) return previous(display, error);
+    else if (previous) return previous(display, error);
     return 0;
 }
 
@@ -99,7 +99,6 @@ static void connect_display(void)
     grabs = XOpenDisplay(NULL);
     if (!query || !grabs) return;
     post_message = XInternAtom(grabs, "_SWF_PostMessageAtom", False);
-    previous = XSetErrorHandler(on_error);
     pthread_create(&thread, NULL, hotkey_thread, NULL);
     pthread_detach(thread);
 }
@@ -171,12 +170,14 @@ static int grab(Hotkey *hotkey, int on)
 {
     static const unsigned locks[] = { 0, LockMask, Mod2Mask, LockMask | Mod2Mask };
     Window root = DefaultRootWindow(grabs);
+    previous = XSetErrorHandler(on_error);
     grab_failed = 0;
     for (int i = 0; i < 4; i++) {
         if (on) XGrabKey(grabs, hotkey->code, hotkey->modifiers | locks[i], root, False, GrabModeAsync, GrabModeAsync);
         else XUngrabKey(grabs, hotkey->code, hotkey->modifiers | locks[i], root);
     }
     XSync(grabs, False);
+    XSetErrorHandler(previous);
     return !grab_failed;
 }
 

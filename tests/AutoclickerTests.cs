@@ -83,21 +83,24 @@ public sealed class AutoclickerTests : IClassFixture<OtherWindow>, IDisposable
     public AutoclickerTests(OtherWindow other)
     {
         this.other = other;
-        DeleteSaved();
+        SetSaved(null);
     }
 
     public void Dispose()
     {
         opened.ForEach(Close);
-        DeleteSaved();
-        if (userShortcut != null) Registry.SetValue(Preferences, "StartStopShortcut", userShortcut);
+        SetSaved(userShortcut);
     }
 
-    private static void DeleteSaved()
+    /// <summary>Sets the saved value, none for null, and writes it at once: Mono writes it later otherwise.</summary>
+    private static void SetSaved(object value)
     {
         using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Autoclicker\Preferences", true))
         {
-            if (key != null) key.DeleteValue("StartStopShortcut", false);
+            if (key == null) return;
+            key.DeleteValue("StartStopShortcut", false);
+            if (value != null) key.SetValue("StartStopShortcut", value);
+            key.Flush();
         }
     }
 

@@ -7,7 +7,6 @@
  * that a thread of this file sets when it is due. Linked against X11 only: the running mono exports
  * the embedding functions.
  */
-#include <errno.h>
 #include <poll.h>
 #include <pthread.h>
 #include <stdint.h>

@@ -17,8 +17,8 @@ internal static class Program
         Native.SetProcessDPIAware();
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        using (Stream iconStream = typeof(Program).Assembly.GetManifestResourceStream("Autoclicker.Logo.png"))
-        using (Image logo = Image.FromStream(iconStream))
+        using (Stream logoStream = typeof(Program).Assembly.GetManifestResourceStream("Autoclicker.Logo.png"))
+        using (Image logo = Image.FromStream(logoStream))
         using (Icon icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath))
         using (AutoclickerForm form = new AutoclickerForm(icon, logo))
         {

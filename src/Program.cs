@@ -262,7 +262,7 @@ internal sealed class AutoclickerForm : Form
         int nextId = hotkeyId == 1 ? 2 : 1;
         // The low 16 bits of Keys are the virtual-key code; the modifier bits are passed
         // separately as flags.
-        if (!Native.RegisterHotKey(Handle, nextId, Native.HotkeyFlags(candidate), unchecked((uint)candidate) & 0xFFFFu))
+        if (!Native.RegisterHotKey(Handle, nextId, Native.HotkeyFlags(candidate), (uint)(candidate & Keys.KeyCode)))
         {
             return false;
         }
